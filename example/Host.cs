@@ -39,6 +39,7 @@ public sealed class Host
     private static string Rest(string[] a, int i) => a.Length > i ? string.Join(" ", a.Skip(i)) : throw new FormatException("a name is missing");
     private static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
     private static Minimap.PinData Pin(string name) => Pins().FirstOrDefault(p => p.m_name == name) ?? throw new KeyNotFoundException("no pin named " + name);
+    private TeleportWorld Portal(string id) => portals[uint.Parse(id, CultureInfo.InvariantCulture)];
     private T Make<T>(string name) where T : Component, new() { GameObject go = new GameObject(name); world.Add(go); return go.AddComponent<T>(); }
     private void Command(string text)
     {
@@ -65,9 +66,9 @@ public sealed class Host
             case "port": PortMap.s_entries.Add(new PortMap.Entry { Pin = Minimap.instance.AddPin(new Vector3(F(a[1]), 0f, F(a[2])), Minimap.PinType.Icon3, Rest(a, 3), false, false, 0, default) }); break;
             case "move": player.transform.position = At(a, 1); break;
             case "wait": for (float t = F(a[1]); t > 0f; t -= 0.5f) Frame(); break;
-            case "rename": TeleportWorld portal = portals[uint.Parse(a[1], CultureInfo.InvariantCulture)]; if (portal.Interact(player, false, false)) portal.SetText(Rest(a, 2)); break;
-            case "use": portals[uint.Parse(a[1], CultureInfo.InvariantCulture)].Teleport(player); break;
-            case "destroy": ZDOMan.instance.DestroyZDO(portals[uint.Parse(a[1], CultureInfo.InvariantCulture)].GetComponent<ZNetView>().GetZDO()); break;
+            case "rename": if (Portal(a[1]).Interact(player, false, false)) Portal(a[1]).SetText(Rest(a, 2)); break;
+            case "use": Portal(a[1]).Teleport(player); break;
+            case "destroy": ZDOMan.instance.DestroyZDO(Portal(a[1]).GetComponent<ZNetView>().GetZDO()); break;
             case "enter": entrances[a[1]].Interact(player, false, false); break;
             case "remove": Minimap.instance.RemovePin(Pin(Rest(a, 1))); break;
             case "check": Minimap.PinData pin = Pin(Rest(a, 1)); pin.m_checked = !pin.m_checked; break;

@@ -12,15 +12,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
-        public string GUID { get; } public string Name { get; } public Version Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+        public string Name { get; }
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; } public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
     public sealed class PluginInfo { }
     public static class Paths { public static string ConfigPath { get; set; } }
@@ -36,11 +35,11 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-        public string SourceName { get; }
+        private readonly string source;
+        public ManualLogSource(string sourceName) => source = sourceName;
         public void LogInfo(object data) => Log("Info", data);
         public void LogError(object data) => Log("Error", data);
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{source}] {data}");
     }
 }
 namespace BepInEx.Configuration
@@ -58,8 +57,8 @@ namespace BepInEx.Configuration
     }
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
-        public string Description { get; } public AcceptableValueBase AcceptableValues { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
+        public AcceptableValueBase AcceptableValues { get; }
     }
     public abstract class AcceptableValueBase { public abstract object Clamp(object value); }
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable

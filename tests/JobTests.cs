@@ -71,7 +71,7 @@ public sealed class JobTests : IDisposable
     public void ImportTakesTheFormerTrackersMarkersAndLivePlacesTakeThemOver()
     {
         string file = Path.Combine(config, "DigiAutoMapPins", "Midgard-42.ann.txt"); Directory.CreateDirectory(Path.GetDirectoryName(file));
-        File.WriteAllText(file, "# type\tbiome\tx\ty\tz\n portal\t1\t10.5\t0\t10\t1\t\t90\tHome\t\t\nplace:Crypt2\t1\t40\t0\t40\t1\tC\t90\t\t\t\nplace:TrollCave02\t1\t80\t0\t-20\t1\tD\t90\t\t\t\nore:copper\t1\t5\t0\t5\t1\t\t90\t\t\t\n".TrimStart().Replace("\n ", "\n"));
+        File.WriteAllText(file, "# type\tbiome\tx\ty\tz\nportal\t1\t10.5\t0\t10\t1\t\t90\tHome\t\t\nplace:Crypt2\t1\t40\t0\t40\t1\tC\t90\t\t\t\nplace:TrollCave02\t1\t80\t0\t-20\t1\tD\t90\t\t\t\nore:copper\t1\t5\t0\t5\t1\t\t90\t\t\t\n");
         string output = Play("portal 1 10 0 10 Home", "location Crypt2 40 0 40 10 interior", "wait 1", "map");
         Assert.Contains("Imported 3 known portal/dungeon markers", output); Assert.True(File.Exists(file));
         string[] pins = Pins(output);
@@ -151,12 +151,14 @@ public sealed class JobTests : IDisposable
     public void SettingsTurnPinsOffAndOnWhileRunning()
     {
         string[] maps = Play("portal 1 10 0 10 Home", "location StartTemple 0 0 60 10 icon", "location Crypt2 40 0 40 10", "wait 1", "move 0 0 60", "wait 2", "map",
-            "set Tracking.Portals = false", "wait 2", "map", "set Tracking.Portals = true", "set General.Enabled = false", "wait 2", "map",
-            "set General.Enabled = true", "wait 2", "map").Split("map:");
-        Assert.Contains("pin '' Icon3 at 0 60 checked=True saved=False opacity=0.4 scale=0.5", maps[1]); Assert.Contains("'Home'", maps[1]); Assert.Contains("'Burial Chambers'", maps[1]);
+            "set Tracking.Portals = false", "wait 2", "map", "set Tracking.Portals = true", "set Tracking.Dungeons = false", "wait 2", "map",
+            "set Tracking.Dungeons = true", "set General.Enabled = false", "wait 2", "map", "set General.Enabled = true", "wait 2", "map").Split("map:");
+        const string dimmed = "pin '' Icon3 at 0 60 checked=True saved=False opacity=0.4 scale=0.5";
+        Assert.Contains(dimmed, maps[1]); Assert.Contains("'Home'", maps[1]); Assert.Contains("'Burial Chambers'", maps[1]);
         Assert.DoesNotContain("'Home'", maps[2]); Assert.Contains("'Burial Chambers'", maps[2]);
-        Assert.Contains("saved=False opacity=1 scale=2", maps[3]); Assert.DoesNotContain("'Burial Chambers'", maps[3]); Assert.DoesNotContain("'Home'", maps[3]);
-        Assert.Contains("pin '' Icon3 at 0 60 checked=True saved=False opacity=0.4 scale=0.5", maps[4]); Assert.Contains("'Home'", maps[4]); Assert.Contains("'Burial Chambers'", maps[4]);
+        Assert.Contains("'Home'", maps[3]); Assert.DoesNotContain("'Burial Chambers'", maps[3]); Assert.Contains("saved=False opacity=1 scale=0.5", maps[3]);
+        Assert.Contains("saved=False opacity=1 scale=2", maps[4]); Assert.DoesNotContain("'Burial Chambers'", maps[4]); Assert.DoesNotContain("'Home'", maps[4]);
+        Assert.Contains(dimmed, maps[5]); Assert.Contains("'Home'", maps[5]); Assert.Contains("'Burial Chambers'", maps[5]);
     }
 
     [Fact]
