@@ -52,8 +52,7 @@ public sealed class Host
             case "world": Unload(); new ZDOMan(); Make<ZoneSystem>("_ZoneSystem"); Make<ZNetScene>("_ZNetScene"); Make<Minimap>("_Minimap");
                 ZNet net = Make<ZNet>("_ZNet"); net.m_worldName = a[1]; net.m_worldUID = long.Parse(a[2], CultureInfo.InvariantCulture); break;
             case "player":
-                if (player) { Object.Destroy(player.gameObject); Object.Destroy(game.gameObject); }
-                game = new GameObject("_GameMain").AddComponent<Game>(); game.m_playerProfile = new PlayerProfile(Rest(a, 2));
+                Logout(); game = new GameObject("_GameMain").AddComponent<Game>(); game.m_playerProfile = new PlayerProfile(Rest(a, 2));
                 player = new GameObject("Player(Clone)").AddComponent<Player>(); player.m_playerID = long.Parse(a[1], CultureInfo.InvariantCulture); Player.m_localPlayer = player; break;
             case "set":
                 string[] setting = text.Substring(4).Split('=', 2); string name = setting[0].Trim(); int dot = name.IndexOf('.');
@@ -110,6 +109,7 @@ public sealed class Host
     private void Quit()
     {
         if (plugin) Object.Destroy(plugin.gameObject);
-        Unload(); if (player) { Object.Destroy(player.gameObject); Object.Destroy(game.gameObject); }
+        Unload(); Logout();
     }
+    private void Logout() { if (player) { Object.Destroy(player.gameObject); Object.Destroy(game.gameObject); } }
 }
