@@ -137,12 +137,12 @@ namespace SolreTec.QuietMap
             }
             else ImportPriorDiscoveries();
             // The values are copied to an array because records are removed while iterating.
-            foreach (Record removed in records.Values.ToArray())
+            foreach (Record record in records.Values.ToArray())
             {
-                if (!LandmarkPolicy.KeepRecord(removed.Kind)) { records.Remove(removed.Key); dirty = true; continue; }
+                if (!LandmarkPolicy.KeepRecord(record.Kind)) { records.Remove(record.Key); dirty = true; continue; }
                 // Non-portal records with a completion reason become available and visited, and
                 // the reason is cleared.
-                if (removed.Kind != "Portal" && !string.IsNullOrEmpty(removed.CompletionReason)) { removed.Available = true; removed.Visited = true; removed.CompletionReason = null; dirty = true; }
+                if (record.Kind != "Portal" && !string.IsNullOrEmpty(record.CompletionReason)) { record.Available = true; record.Visited = true; record.CompletionReason = null; dirty = true; }
             }
             // Setting nextTick to zero makes the first scan run on the next frame.
             Save(); nextTick = 0f; nextSave = Time.unscaledTime + 10f; Logger.LogInfo("Quiet Map loaded " + records.Count + " known markers for world/character " + key);
