@@ -496,9 +496,7 @@ namespace SolreTec.QuietMap
                 Dictionary<Vector3, string> spawned = new Dictionary<Vector3, string>();
                 if (ZoneSystem.instance) ZoneSystem.instance.GetLocationIcons(spawned);
                 if (LocationPins?.GetValue(map) is Dictionary<Vector3, Minimap.PinData> native)
-                    foreach (var value in native) if (spawned.TryGetValue(value.Key, out string iconClass) && !string.IsNullOrEmpty((iconClass ?? "").ToLowerInvariant())) {
-                        vendorPins.Add(value.Value);
-                    }
+                    foreach (var location in native) if (spawned.TryGetValue(location.Key, out string iconClass) && !string.IsNullOrEmpty(iconClass)) vendorPins.Add(location.Value);
                 // The port list is read by reflection only when that type is loaded.
                 Type port = AccessTools.TypeByName("More_World_Locations_AIO.PortMap");
                 if (port != null && AccessTools.Field(port, "s_entries")?.GetValue(null) is IEnumerable entries)
