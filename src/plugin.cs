@@ -504,8 +504,8 @@ namespace SolreTec.QuietMap
                 // Transforms that have been destroyed are pruned from the saved scales.
                 foreach (Transform transform in nativeScales.Keys.Where(t => !t).ToArray()) nativeScales.Remove(transform);
             }
-            List<Minimap.PinData> pins = GamePins.GetValue(map) as List<Minimap.PinData>; if (pins == null) return;
-            foreach (Minimap.PinData pin in pins)
+            List<Minimap.PinData> gamePins = GamePins.GetValue(map) as List<Minimap.PinData>; if (gamePins == null) return;
+            foreach (Minimap.PinData pin in gamePins)
             {
                 if (pin.m_type != Minimap.PinType.Boss && !vendorPins.Contains(pin)) continue;
                 // World-size area pins are left unscaled.
