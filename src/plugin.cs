@@ -527,5 +527,5 @@ namespace SolreTec.QuietMap
         /// The session is saved before the patches are removed.
         /// </summary>
         private void OnDestroy() { EndSession(); harmony?.UnpatchSelf(); if (Instance == this) Instance = null; }
-        }
+    }
 }
